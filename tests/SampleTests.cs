@@ -1,0 +1,25 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using ArkMelody;
+using Xunit;
+
+public class SampleTests
+{
+    [Fact]
+    public void WritesOneWavPerPresetAndRefusesToOverwrite()
+    {
+        var output = Path.Combine(Path.GetTempPath(), "ark-samples-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            Samples.Main(new[] { output });
+            var files = Directory.GetFiles(output);
+            Assert.Equal(Resonator.Names.Select(n => n + " - C4 MIDI60.wav").OrderBy(n => n), files.Select(Path.GetFileName).OrderBy(n => n));
+            Assert.All(files, f => Assert.Equal("RIFF", Encoding.ASCII.GetString(File.ReadAllBytes(f), 0, 4)));
+            Assert.All(files, f => Assert.Equal("WAVE", Encoding.ASCII.GetString(File.ReadAllBytes(f), 8, 4)));
+            Assert.Throws<IOException>(() => Samples.Main(new[] { output }));
+        }
+        finally { Directory.Delete(output, true); }
+    }
+}

@@ -8,6 +8,8 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
@@ -40,7 +42,8 @@ namespace ArkMelody
         /// The rack fields behind parameters 0 to 12; parameter 13 is Second, the layer's preset.
         /// Names and labels are Latin-1, as Windows hosts read them, within 7 characters.
         /// </summary>
-        static readonly string[] Fields = { "Gain", "Touch", "Body", "Bright", "Width", "Tail", "Space", "Motion", "Drive", "Mix", "Cut", "Resonance", "Octave" };
+        static readonly FieldInfo[] Fields = new[] { "Gain", "Touch", "Body", "Bright", "Width", "Tail", "Space", "Motion", "Drive", "Mix", "Cut", "Resonance", "Octave" }
+            .Select(typeof(LayerRack).GetField).ToArray();
         static readonly string[] Labels = { "Ganho", "Toque", "Corpo", "Brilho", "Largura", "Cauda", "Espaço", "Movim.", "Satur.", "Mistura", "Corte", "Resson.", "Oitava", "Camada" };
         const int Octave = 12, Second = 13, EditorWidth = 320, EditorHeight = 120;
         static readonly Encoding Latin1 = Encoding.GetEncoding("iso-8859-1");
@@ -116,11 +119,11 @@ namespace ArkMelody
         void Set(IntPtr effect, int index, float value)
         {
             if (index == Second) rack.Second = (int)Math.Round(value * (Resonator.Names.Length - 1));
-            else typeof(LayerRack).GetField(Fields[index]).SetValue(rack, value);
+            else Fields[index].SetValue(rack, value);
         }
         float Get(IntPtr effect, int index)
         {
-            return index == Second ? rack.Second / (Resonator.Names.Length - 1f) : (float)typeof(LayerRack).GetField(Fields[index]).GetValue(rack);
+            return index == Second ? rack.Second / (Resonator.Names.Length - 1f) : (float)Fields[index].GetValue(rack);
         }
         /// <summary>
         /// Reads VstEvents: the count at 0, the event pointers from 2·IntPtr.Size. A MIDI event

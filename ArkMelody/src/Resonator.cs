@@ -27,9 +27,9 @@ namespace ArkMelody
             "Tongue Drum","Gamelão de Jade","Glockenspiel Boreal","Órgão de Vidro","Nuvem Coral","Fio de Âmbar"
         };
         /// <summary>
-        /// N is the voice pool size, M the partials per voice, and T is 2π.
+        /// The voice pool size and the partials that each voice sums.
         /// </summary>
-        const int N = 32, M = 8; const double T = 6.283185307179586;
+        const int Voices = 32, Partials = 8; const double TwoPi = 2 * Math.PI;
         /// <summary>
         /// Frequency ratio of each of the 8 partials to the fundamental, with one row per preset.
         /// </summary>
@@ -90,26 +90,26 @@ namespace ArkMelody
             /// on marks a sounding voice, release marks a fading one, and hold marks a note-off
             /// deferred by the sustain pedal.
             /// </summary>
-            internal bool on, release, hold; internal int n, p; internal uint rng;
+            internal bool on, release, hold; internal int note, preset; internal uint rng;
             internal double age, env, vel, noise, pan;
             /// <summary>
             /// Per partial, (re, im) is a rotating phasor advanced each frame by the fixed rotation
             /// (rr, ii); g is the current amplitude, multiplied by fall every frame, and pos is the
             /// stereo offset.
             /// </summary>
-            internal readonly double[] re=new double[M], im=new double[M], rr=new double[M], ii=new double[M], g=new double[M], fall=new double[M], pos=new double[M];
+            internal readonly double[] re=new double[Partials], im=new double[Partials], rr=new double[Partials], ii=new double[Partials], g=new double[Partials], fall=new double[Partials], pos=new double[Partials];
         }
-        readonly Voice[] pool = new Voice[N]; bool pedal;
+        readonly Voice[] pool = new Voice[Voices]; bool pedal;
         /// <summary>
         /// The echo line length is a power of two, so positions wrap with a mask. The longer tap,
         /// 0.179 s, fits while Rate·0.179 stays below 32768, which holds up to about 183 kHz.
         /// </summary>
-        readonly float[] dl = new float[32768], dr = new float[32768];
+        readonly float[] delayLeft = new float[32768], delayRight = new float[32768];
         int delayPosition;
         public double Rate = 44100.0;
         public float Gain = 0.72f, Touch = 0.5f, Body = 0.5f, Bright = 0.5f, Width = 0.5f, Tail = 0.5f;
         public int Preset; public float Space, Motion, Drive;
-        public Resonator() { for (int i = 0; i < N; i++) pool[i] = new Voice(); }
+        public Resonator() { for (int i = 0; i < Voices; i++) pool[i] = new Voice(); }
         /// <summary>
         /// Cuts every voice at once, with no release, and empties the echo.
         /// </summary>
@@ -117,22 +117,22 @@ namespace ArkMelody
         {
             pedal = false;
             foreach (Voice v in pool) v.on = false;
-            Array.Clear(dl, 0, dl.Length); Array.Clear(dr, 0, dr.Length);
+            Array.Clear(delayLeft, 0, delayLeft.Length); Array.Clear(delayRight, 0, delayRight.Length);
             delayPosition = 0;
         }
         /// <summary>
         /// Only the high nibble of the status byte is read, so all MIDI channels are treated alike.
         /// A note-on with velocity 0 counts as a note-off.
         /// </summary>
-        public void Event(int state, int note, int value)
+        public void Event(int status, int note, int value)
         {
-            int t = state & 0xf0;
+            int t = status & 0xf0;
             if (t == 0x90 && value > 0) Start(note, value);
             else if (t == 0x80 || t == 0x90)
             {
                 // Voices already releasing are skipped. With the pedal down, the release is
                 // deferred through hold.
-                foreach (Voice v in pool) if (v.on && v.n == note && !v.release) { if (pedal) v.hold = true; else v.release = true; }
+                foreach (Voice v in pool) if (v.on && v.note == note && !v.release) { if (pedal) v.hold = true; else v.release = true; }
             }
             else if (t == 0xb0 && note == 64)
             {
@@ -148,7 +148,7 @@ namespace ArkMelody
             Voice v = null;
             foreach (Voice q in pool)
             {
-                if (q.on && q.n == note && !q.release) { q.release = true; q.hold = false; }
+                if (q.on && q.note == note && !q.release) { q.release = true; q.hold = false; }
                 // A free voice wins the choice of voice to reuse. Otherwise a releasing voice
                 // beats a sustained one, and among equals the oldest wins. An earlier copy of the
                 // same note was just put into release on the line above, so it fades unless it is
@@ -158,7 +158,7 @@ namespace ArkMelody
             int p = Math.Min(Names.Length - 1, Math.Max(0, Preset));
             // Equal temperament with note 69 at 440 Hz, so note 60 gives about 261.6 Hz.
             double fundamental = 440.0 * Math.Pow(2.0, (note - 69.0) / 12.0);
-            v.n = note; v.p = p; v.on = true; v.release = false; v.hold = false; v.age = 0; v.noise = 0; v.env = 1;
+            v.note = note; v.preset = p; v.on = true; v.release = false; v.hold = false; v.age = 0; v.noise = 0; v.env = 1;
             // Velocity curve: a velocity of 104 gives (104/127)^1.3 ≈ 0.77.
             v.vel = Math.Pow(velocity / 127.0, 1.3);
             // The seed depends only on note, velocity and preset, so a repeated note gets the same
@@ -167,9 +167,9 @@ namespace ArkMelody
             // Pan sits at centre for note 63, leans right for higher notes, and is clamped to
             // ±0.19 (reached near notes 87 and 39).
             v.pan = Math.Max(-.19, Math.Min(.19, (note - 63) / 125.0));
-            for (int m = 0; m < M; m++)
+            for (int m = 0; m < Partials; m++)
             {
-                double w = T * fundamental * Part[p, m] / Rate;
+                double w = TwoPi * fundamental * Part[p, m] / Rate;
                 // The phasor starts at re = 0, im = 1, so each partial is a sine that begins at
                 // zero phase.
                 v.re[m] = 0; v.im[m] = 1; v.rr[m] = Math.Cos(w); v.ii[m] = Math.Sin(w);
@@ -199,13 +199,13 @@ namespace ArkMelody
             double left = 0, right = 0, invRate = 1.0 / Rate;
             foreach (Voice v in pool) if (v.on)
             {
-                int p = v.p; double a = 0, b = 0;
+                int p = v.preset; double a = 0, b = 0;
                 // Attack length scales with Touch: 0.22× at Touch 0, 1× at 0.5 and 3.34× at 1. The
                 // ramp is then shaped as 3t² − 2t³.
                 double onset = Math.Min(1, v.age / (Attack[p] * (.22 + 3.12 * Touch * Touch))); onset = onset * onset * (3 - 2 * onset);
                 // Gains only ever shrink, so once a partial drops below 1e-6 it stays skipped for
                 // the rest of the note.
-                for (int m = 0; m < M; m++) if (v.g[m] >= 1e-6)
+                for (int m = 0; m < Partials; m++) if (v.g[m] >= 1e-6)
                 {
                     // Bright tilts the spectrum by a factor of 1 + (2·Bright − 1)·m/8. At Bright
                     // 1, partial 7 is 1.875× louder; at Bright 0 it falls to 0.125×.
@@ -238,17 +238,17 @@ namespace ArkMelody
                 // A voice is freed below 1.3e-4 or after 32 s, so even a held note ends at 32 s.
                 if (v.env < .00013 || v.age > 32) v.on = false;
             }
-            int delayMask = dl.Length - 1;
+            int delayMask = delayLeft.Length - 1;
             // The taps read 133 ms back on the left and 179 ms back on the right; the mask wraps
             // negative positions.
-            int left_ = (delayPosition - (int)(Rate * .133)) & delayMask, right_ = (delayPosition - (int)(Rate * .179)) & delayMask;
-            double ol = dl[left_], orr = dr[right_];
+            int leftTap = (delayPosition - (int)(Rate * .133)) & delayMask, rightTap = (delayPosition - (int)(Rate * .179)) & delayMask;
+            double echoLeft = delayLeft[leftTap], echoRight = delayRight[rightTap];
             // Each line is fed the other side's tap, so echoes alternate between channels; the
             // taps are read before this write.
-            dl[delayPosition] = (float)(left + Space * .27 * orr);
-            dr[delayPosition] = (float)(right + Space * .27 * ol);
+            delayLeft[delayPosition] = (float)(left + Space * .27 * echoRight);
+            delayRight[delayPosition] = (float)(right + Space * .27 * echoLeft);
             delayPosition = (delayPosition + 1) & delayMask;
-            left = (left + ol * Space * .48) * Gain; right = (right + orr * Space * .48) * Gain;
+            left = (left + echoLeft * Space * .48) * Gain; right = (right + echoRight * Space * .48) * Gain;
             // Drive boosts the signal up to 5× into x/(1 + 0.85|x|), and loadNormalization divides
             // it back down. At Drive 0, an input of 1 comes out at 0.54.
             double gain = 1 + 4 * Drive; left *= gain; right *= gain;

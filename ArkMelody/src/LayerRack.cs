@@ -12,7 +12,7 @@ namespace ArkMelody
 {
     sealed class LayerRack
     {
-        readonly Resonator a = new Resonator(), b = new Resonator();
+        readonly Resonator main = new Resonator(), layer = new Resonator();
         int previousShift, shift;
         bool active, filter, pedal;
         /// <summary>
@@ -27,7 +27,7 @@ namespace ArkMelody
         public float Space, Motion, Drive;
         public float Mix, Cut = 1, Resonance, Octave = .5f;
 
-        public void Reset() { a.Reset(); b.Reset(); active = pedal = filter = false; l1 = l2 = r1 = r2 = mix = 0; }
+        public void Reset() { main.Reset(); layer.Reset(); active = pedal = filter = false; l1 = l2 = r1 = r2 = mix = 0; }
         void Set(Resonator r, int preset)
         {
             r.Rate = Rate; r.Preset = preset; r.Gain = Gain; r.Touch = Touch; r.Body = Body;
@@ -35,7 +35,7 @@ namespace ArkMelody
         }
         public void BeginBlock()
         {
-            Set(a, Preset);
+            Set(main, Preset);
             // Smoothing with a 6 ms time constant, which is about 0.0038 per frame at 44.1 kHz.
             alpha = 1 - Math.Exp(-1 / (Rate * .006));
             // Cinco posições de oitava (-2 a +2); centro = uníssono.
@@ -45,13 +45,13 @@ namespace ArkMelody
             bool wantsLayer = Mix > .0001f || mix > .0001;
             if (wantsLayer)
             {
-                Set(b, Second);
+                Set(layer, Second);
                 // A new or re-shifted layer is reset so no note lingers at the old shift, and the
                 // remembered pedal is sent again. Example: Octave 0.3 gives round(1.2) = 1, a
                 // shift of −12.
-                if (!active || shift != previousShift) { b.Reset(); if (pedal) b.Event(0xb0, 64, 127); }
+                if (!active || shift != previousShift) { layer.Reset(); if (pedal) layer.Event(0xb0, 64, 127); }
             }
-            else if (active) b.Reset();
+            else if (active) layer.Reset();
             active = wantsLayer; previousShift = shift;
             bool wantsFilter = Cut < .995f || Resonance > .001f;
             if (wantsFilter)
@@ -68,7 +68,7 @@ namespace ArkMelody
         }
         public void Event(int status, int note, int velocity)
         {
-            a.Event(status, note, velocity);
+            main.Event(status, note, velocity);
             int type = status & 0xf0;
             if (type == 0xb0 && note == 64) pedal = velocity >= 64;
             // Controllers 120 and 123 reset the engines' pedal, so this copy is cleared to match.
@@ -78,9 +78,9 @@ namespace ArkMelody
             {
                 int actual = note + shift;
                 // Notes shifted outside 0–127 are dropped, for both note-on and note-off.
-                if (actual >= 0 && actual <= 127) b.Event(status, actual, velocity);
+                if (actual >= 0 && actual <= 127) layer.Event(status, actual, velocity);
             }
-            else b.Event(status, note, velocity); // pedal/CC/panic atingem as duas texturas
+            else layer.Event(status, note, velocity); // pedal/CC/panic atingem as duas texturas
         }
         /// <summary>
         /// One trapezoidal state-variable step that returns the lowpass output. The states passed
@@ -95,11 +95,11 @@ namespace ArkMelody
         }
         public void Sample(out float l, out float r)
         {
-            a.Sample(out l, out r);
+            main.Sample(out l, out r);
             mix += (Mix - mix) * alpha; double left = l, right = r;
             if (active)
             {
-                float ll, rr; b.Sample(out ll, out rr);
+                float ll, rr; layer.Sample(out ll, out rr);
                 // At mix 0 only the main engine is heard; at mix 1 only the layer is heard.
                 left += (ll - left) * mix; right += (rr - right) * mix;
             }

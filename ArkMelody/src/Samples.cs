@@ -28,9 +28,9 @@ namespace ArkMelody
                     for (int i = 0; i < frames; i++)
                     {
                         if (i == 44100 * 2 + 44100 / 2) r.Event(0x80, 60, 0);
-                        float l, c; r.Sample(out l, out c);
+                        float left, right; r.Sample(out left, out right);
                         // Left and right are averaged into mono.
-                        data[i] = (short)(32760 * ((l + c) * .5)); peak = Math.Max(peak, Math.Abs((int)data[i]));
+                        data[i] = (short)(32760 * ((left + right) * .5)); peak = Math.Max(peak, Math.Abs((int)data[i]));
                     }
                     // A peak under 1000 aborts the whole run instead of writing a near-silent
                     // file.
@@ -50,7 +50,7 @@ namespace ArkMelody
                         for (int i = 0; i < 11; i++) w.Write(0);
                         w.Write(Encoding.ASCII.GetBytes("data")); w.Write(frames * 2);
                         for (int i = 0; i < frames; i++)
-                            w.Write((short)(data[i] * (24575.0 / peak) * Math.Min(1, (frames - 1 - i) / (double)400)));
+                            w.Write((short)(data[i] * (24575.0 / peak) * Math.Min(1, (frames - 1 - i) / 400.0)));
                     }
                     Console.WriteLine(Resonator.Names[program] + " WAV OK");
                 }

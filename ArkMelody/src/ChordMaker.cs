@@ -16,21 +16,21 @@ string[] chords=text.Replace('♯','#').Replace('♭','b').Split(new[]{' ','\t',
 // The table maps letters A to G onto pitch classes with C as 0. Adding 12 before the modulo keeps
 // flats valid: Cb gives (0-1+12)%12 = 11.
 foreach(string c in chords){var m=token.Match(c);if(!m.Success)throw new ArgumentException("Acorde não reconhecido: "+c);char letter=char.ToUpperInvariant(m.Groups[1].Value[0]);int root=(new[]{9,11,0,2,4,5,7})[letter-'A'];root=(root+(m.Groups[2].Value=="#"?1:m.Groups[2].Value=="b"?-1:0)+12)%12;
-string q=m.Groups[3].Value;int[] iv=q=="m"?new[]{0,3,7}:q=="m7"?new[]{0,3,7,10}:q=="7"?new[]{0,4,7,10}:q=="maj7"?new[]{0,4,7,11}:q=="sus2"?new[]{0,2,7}:q=="sus4"?new[]{0,5,7}:q=="dim"?new[]{0,3,6}:q=="aug"?new[]{0,4,8}:new[]{0,4,7};
+string q=m.Groups[3].Value;int[] intervals=q=="m"?new[]{0,3,7}:q=="m7"?new[]{0,3,7,10}:q=="7"?new[]{0,4,7,10}:q=="maj7"?new[]{0,4,7,11}:q=="sus2"?new[]{0,2,7}:q=="sus4"?new[]{0,5,7}:q=="dim"?new[]{0,3,6}:q=="aug"?new[]{0,4,8}:new[]{0,4,7};
 // Ticks run at 480 per beat, matching the division written in the MIDI header. Pitches start from
 // 48 plus the root, shifted by whole octaves.
 int baseNote=48+root+octave*12;int len=beats*480;
-if(style==0||style==2)foreach(int iv2 in iv)notes.Add(new Note(baseNote+iv2,tick,len,style==0?86:68));
+if(style==0||style==2)foreach(int interval in intervals)notes.Add(new Note(baseNote+interval,tick,len,style==0?86:68));
 // Each beat is split into density steps. With swing, odd steps are delayed by a share of a step:
 // density 3 gives cadence 160, and swing 45 gives off = 72.
 if(style!=0)for(int i=0;i<beats*density;i++){int cadence=480/density,off=i%2==1?cadence*swing/100:0;
  // In style 3 some steps are dropped by modular patterns that phrase shifts, so the number of
  // notes per chord varies.
  if(style==3&&((i+phrase*2)%7==3||(i+phrase)%5==4))continue;
- // idx walks the chord tones up and back down over iv.Length*2-2 positions: a triad gives 0,1,2,1
+ // idx walks the chord tones up and back down over intervals.Length*2-2 positions: a triad gives 0,1,2,1
  // and a seventh chord gives 0,1,2,3,2,1. Style 3 scrambles the start per step and per chord,
  // using tick/len as the chord index.
- int idx=style==3?(i*3+i*i/4+phrase+tick/len)%(iv.Length*2-2):i%(iv.Length*2-2);if(idx>=iv.Length)idx=iv.Length*2-2-idx;int pitch=baseNote+12+iv[idx]+(style==3&&(i+phrase)%8==6?12:0);
+ int idx=style==3?(i*3+i*i/4+phrase+tick/len)%(intervals.Length*2-2):i%(intervals.Length*2-2);if(idx>=intervals.Length)idx=intervals.Length*2-2-idx;int pitch=baseNote+12+intervals[idx]+(style==3&&(i+phrase)%8==6?12:0);
  // Pitches above 108 are skipped. Length is capped at cadence-off, so a swung note ends by the
  // next step boundary.
  if(pitch<=108)notes.Add(new Note(pitch,tick+i*cadence+off,Math.Min(cadence-off,style==3?cadence*2/3:cadence*9/10),i%2==0?94:76));

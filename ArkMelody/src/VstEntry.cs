@@ -9,10 +9,10 @@ namespace ArkMelody
 {
     public static class VstEntry
     {
-        public static IntPtr Open(IntPtr h)
+        public static IntPtr Open(IntPtr callback)
         {
-            if (h == IntPtr.Zero) return IntPtr.Zero;
-            Plugin.Dispatch host = (Plugin.Dispatch)Marshal.GetDelegateForFunctionPointer(h, typeof(Plugin.Dispatch));
+            if (callback == IntPtr.Zero) return IntPtr.Zero;
+            Plugin.Dispatch host = (Plugin.Dispatch)Marshal.GetDelegateForFunctionPointer(callback, typeof(Plugin.Dispatch));
             // Queries the host with opcode 1 and declines to load when the answer is zero.
             if (host(IntPtr.Zero, 1, 0, IntPtr.Zero, IntPtr.Zero, 0f) == IntPtr.Zero) return IntPtr.Zero;
             return new Plugin(host).Ptr;

@@ -138,12 +138,12 @@ internal static class Setup
         finally{Clean(stage);}
     }
 
-    static void Clean(string own)
+    static void Clean(string folder)
     {
-        if(!Directory.Exists(own))return;
+        if(!Directory.Exists(folder))return;
         // Only managed names are deleted, and the non-recursive delete keeps a folder with other
         // content. Errors are swallowed so cleanup never fails the install.
-        try{foreach(var f in Files.Concat(new[]{Marker})){var p=Path.Combine(own,f);if(File.Exists(p))File.Delete(p);}Directory.Delete(own,false);}
+        try{foreach(var f in Files.Concat(new[]{Marker})){var p=Path.Combine(folder,f);if(File.Exists(p))File.Delete(p);}Directory.Delete(folder,false);}
         catch(IOException){}catch(UnauthorizedAccessException){}
     }
 }
